@@ -1,0 +1,37 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace AirfoilServer.IPNetworking
+{
+    class AFSUdpClientReader
+    {
+        private UdpClient mUdpClient;
+        private AFSSyncCloseSignaler mCloseSignaler;
+
+        public AFSUdpClientReader(UdpClient client, AFSSyncCloseSignaler closeSignaler)
+        {
+            mUdpClient = client;
+            mCloseSignaler = closeSignaler;
+        }
+
+        public byte[] RecieveMessage(ref IPEndPoint remoteEP)
+        {
+            try
+            {
+                // The receive is started asynchronously so the close signaler can end the wait; a
+                // close surfaces as an IOException that is turned into AFSConnectionClosed.
+                IAsyncResult asyncResult = mUdpClient.BeginReceive(AFSSyncCloseSignaler.NothingAsyncCb, null);
+                mCloseSignaler.WaitOnAsyncResult(asyncResult);
+                Byte[] message = mUdpClient.EndReceive(asyncResult, ref remoteEP);
+                return message;
+            }
+            catch (System.IO.IOException ex)
+            {
+                throw new AFSConnectionClosed();
+            }
+        }
+
+ 
+    }
+}
