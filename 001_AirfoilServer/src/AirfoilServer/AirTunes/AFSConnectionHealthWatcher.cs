@@ -3,8 +3,6 @@ using System.Threading;
 using System.Windows.Forms;
 
 namespace AirfoilServer.AirTunes {
-	delegate void HealthWatcherHealthChanged(AFSConnectionHealthWatcher sender);
-
 	/// <summary>
 	/// Classifies a connection as healthy, unhappy or dead from the time since the last packet,
 	/// rechecking on a one-shot timer set for the next moment the state could change.

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using AirfoilServer.ApplicationSupport;
-using AirfoilServer.ApplicationIcons;
 using System.Runtime.CompilerServices;
 using AirfoilServer.IPNetworking;
 using System.Net.Sockets;

@@ -35,9 +35,10 @@ namespace AirfoilServer.AirTunes.RTSP
 				if (mBody != null && mBody.Length > 0)
 				{
 					str += String.Format("Content-Length: {0}\r\n", mBody.Length);
-                    str += "\r\n";
-					str += mBody;
 				}
+				// An empty line ends the headers, with or without a body.
+                str += "\r\n";
+				str += mBody;
 				return Encoding.UTF8.GetBytes(str);
 			}
 		}

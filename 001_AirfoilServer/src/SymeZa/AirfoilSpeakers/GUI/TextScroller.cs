@@ -171,8 +171,8 @@ namespace SymeZa.AirfoilSpeakers.GUI
             base.OnPaint(pe);
 
             Point p = new Point();
-            // With HorizontalCenter and a point origin, the text is centred on this X coordinate.
-            p.X = Width;
+            // Each line is centred in a rectangle as wide as the control.
+            p.X = 0;
 
             p.Y = -1 * mScrollPosition;
 
@@ -194,7 +194,7 @@ namespace SymeZa.AirfoilSpeakers.GUI
                         paintFont = boldFont;
                         line = line.Substring(3);
                     }
-                    TextRenderer.DrawText(pe.Graphics, line, paintFont, p, ForeColor, TextFormatFlags.HorizontalCenter);
+                    TextRenderer.DrawText(pe.Graphics, line, paintFont, new Rectangle(p, new Size(Width, mLineHeight[i])), ForeColor, TextFormatFlags.HorizontalCenter);
                     // Each line moves down by its own measured height, so bold lines may take more
                     // room than regular ones.
                     p.Y += mLineHeight[i];

@@ -96,6 +96,11 @@ namespace AirfoilServer.AirTunes.RTP.Audio
 			}
 		}
 		
+		public AFSAudioDecoder Decoder
+		{
+			get { return mDecoder; }
+		}
+
 		public void Flush()
 		{
 			mPlayer.Flush();

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
+namespace AirfoilServer.ApplicationSupport.PList
 {
 	/// <summary>
 	/// An ordered array. The object is its own enumerator, so only one walk can be active at a

@@ -1,6 +1,6 @@
 using System;
 
-namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
+namespace AirfoilServer.ApplicationSupport.PList
 {
 	/// <summary>
 	/// A boolean written as an empty true or false element.

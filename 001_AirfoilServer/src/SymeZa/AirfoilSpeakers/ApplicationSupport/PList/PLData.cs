@@ -1,6 +1,6 @@
 using System;
 
-namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
+namespace AirfoilServer.ApplicationSupport.PList
 {
 	/// <summary>
 	/// Holds raw bytes and writes them as a Base64 data element.

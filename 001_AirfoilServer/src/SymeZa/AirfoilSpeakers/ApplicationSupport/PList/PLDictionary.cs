@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
+namespace AirfoilServer.ApplicationSupport.PList
 {
 	/// <summary>
 	/// A dictionary that always writes its entries sorted by key, using the default string

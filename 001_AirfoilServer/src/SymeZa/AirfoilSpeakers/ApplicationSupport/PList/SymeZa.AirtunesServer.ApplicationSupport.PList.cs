@@ -1,6 +1,7 @@
 namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
 {
     using System;
+    using AirfoilServer.ApplicationSupport.PList;
 
     #region Utility Class
     public class Utilities

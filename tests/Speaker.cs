@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using AirfoilServer;
+using AirfoilServer.Glue;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests {
+	/// <summary>
+	/// The program's own context with a real AFSServerController on a UI thread of its own, joined
+	/// as Program.Main joins them, with the settings back at their defaults. The console is
+	/// recorded, and the sound device's capture goes to one file for the whole test run.
+	/// </summary>
+	class Speaker : IDisposable {
+		public static readonly string CapturePath = Path.Combine(Path.GetTempPath(), "speaker-tests-" + Guid.NewGuid().ToString("N") + ".wav");
+		static readonly ConsoleLog sLog = new ConsoleLog();
+
+		public AFSServerController Controller;
+		public AFSApplicationContext_GUI Context;
+		public int Port;
+		Thread mThread;
+
+		static Speaker() {
+			Environment.SetEnvironmentVariable("DSOUND_CAPTURE", CapturePath);
+			Console.SetOut(sLog);
+		}
+
+		public Speaker() : this(null) {
+		}
+
+		/// <summary>
+		/// setup runs on the UI thread after the settings are reset, before the context is made.
+		/// </summary>
+		public Speaker(Action setup) {
+			int logStart = sLog.Lines.Count;
+			ManualResetEvent ready = new ManualResetEvent(false);
+			mThread = new Thread(delegate() {
+				AirfoilServer.Properties.Settings.Default.Reset();
+				if (setup != null) {
+					setup();
+				}
+				Controller = new AFSServerController();
+				foreach (string name in new string[] { "CurrentConnectionDidChange", "CurrentConnectionTimeDidChange", "CurrentStatusTextDidChange" }) {
+					MethodInfo handler = typeof(Program).GetMethod("serverController_" + name, BindingFlags.NonPublic | BindingFlags.Static);
+					typeof(AFSServerController).GetEvent(name).AddEventHandler(Controller, Delegate.CreateDelegate(typeof(EventHandler), handler));
+				}
+				Context = new AFSApplicationContext_GUI(Controller);
+				Program.Ctx = Context;
+				Program.ServerController = Controller;
+				Context.Run();
+				ready.Set();
+				Application.Run(Context);
+			});
+			mThread.SetApartmentState(ApartmentState.STA);
+			mThread.Start();
+			ready.WaitOne();
+			Port = int.Parse(WaitForLine(@"^NetService: published .* port (\d+)", logStart).Groups[1].Value);
+		}
+
+		public static List<string> Log {
+			get { return sLog.Lines; }
+		}
+
+		/// <summary>
+		/// The first console line from index start on that matches pattern, waiting up to 10 s.
+		/// </summary>
+		public static Match WaitForLine(string pattern, int start) {
+			Match match = null;
+			Assert.True(Wait(delegate() {
+				lock (sLog.Lines) {
+					for (int i = start; i < sLog.Lines.Count; i++) {
+						match = Regex.Match(sLog.Lines[i], pattern);
+						if (match.Success) {
+							return true;
+						}
+					}
+				}
+				return false;
+			}, 10000), "no console line matching " + pattern);
+			return match;
+		}
+
+		public static bool Wait(Func<bool> condition, int milliseconds) {
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+			while (!condition()) {
+				if (DateTime.Now > end) {
+					return false;
+				}
+				Thread.Sleep(20);
+			}
+			return true;
+		}
+
+		public T Invoke<T>(Func<T> function) {
+			return (T)Context.AFSMainForm.Invoke(function);
+		}
+
+		public void Invoke(Action action) {
+			Context.AFSMainForm.Invoke(action);
+		}
+
+		/// <summary>
+		/// A private field of the main window, such as one of its controls.
+		/// </summary>
+		public T Field<T>(string name) {
+			return (T)Context.AFSMainForm.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Context.AFSMainForm);
+		}
+
+		/// <summary>
+		/// The tray menu's Exit, which ends the context's message loop.
+		/// </summary>
+		public void Dispose() {
+			if (mThread.IsAlive) {
+				Invoke(delegate() {
+					Field<ToolStripMenuItem>("exitToolStripMenuItem").PerformClick();
+				});
+				mThread.Join(10000);
+			}
+		}
+
+		/// <summary>
+		/// The sound device's capture from byte offset on (after the WAV header).
+		/// </summary>
+		public static byte[] Captured(long offset) {
+			using (FileStream file = new FileStream(CapturePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+				byte[] data = new byte[Math.Max(0, file.Length - 44 - offset)];
+				file.Seek(44 + offset, SeekOrigin.Begin);
+				file.Read(data, 0, data.Length);
+				return data;
+			}
+		}
+
+		public static long CaptureLength {
+			get { return File.Exists(CapturePath) ? new FileInfo(CapturePath).Length - 44 : 0; }
+		}
+
+		class ConsoleLog : TextWriter {
+			public List<string> Lines = new List<string>();
+			TextWriter mOut = Console.Out;
+
+			public override Encoding Encoding {
+				get { return Encoding.UTF8; }
+			}
+
+			public override void WriteLine(string value) {
+				lock (Lines) {
+					Lines.Add(value);
+				}
+				mOut.WriteLine(value);
+			}
+		}
+	}
+}
