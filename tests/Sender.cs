@@ -83,7 +83,16 @@ namespace Tests {
 				request.AppendFormat("Content-Type: {0}\r\nContent-Length: {1}\r\n", contentType, body.Length);
 			}
 			request.Append("\r\n").Append(body);
-			return Send(request.ToString());
+			Response response = Send(request.ToString());
+			Xunit.Assert.Equal(mCSeq.ToString(), response.Headers["CSeq"]);
+			return response;
+		}
+
+		/// <summary>
+		/// True once the speaker has closed the RTSP connection.
+		/// </summary>
+		public bool Closed {
+			get { return mRTSP.Client.Poll(0, SelectMode.SelectRead) && mRTSP.Client.Available == 0; }
 		}
 
 		public Response Send(string request) {

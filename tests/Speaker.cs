@@ -25,7 +25,6 @@ namespace Tests {
 		public AFSServerController Controller;
 		public AFSApplicationContext_GUI Context;
 		public int Port;
-		Thread mThread;
 
 		static Speaker() {
 			Environment.SetEnvironmentVariable("DSOUND_CAPTURE", CapturePath);
@@ -41,7 +40,7 @@ namespace Tests {
 		public Speaker(Action setup) {
 			int logStart = sLog.Lines.Count;
 			ManualResetEvent ready = new ManualResetEvent(false);
-			mThread = new Thread(delegate() {
+			Thread thread = new Thread(delegate() {
 				AirfoilServer.Properties.Settings.Default.Reset();
 				if (setup != null) {
 					setup();
@@ -58,8 +57,9 @@ namespace Tests {
 				ready.Set();
 				Application.Run(Context);
 			});
-			mThread.SetApartmentState(ApartmentState.STA);
-			mThread.Start();
+			thread.IsBackground = true;
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
 			ready.WaitOne();
 			Port = int.Parse(WaitForLine(@"^NetService: published .* port (\d+)", logStart).Groups[1].Value);
 		}
@@ -114,14 +114,14 @@ namespace Tests {
 		}
 
 		/// <summary>
-		/// The tray menu's Exit, which ends the context's message loop.
+		/// The tray menu's Exit, which closes the window and stops the controller. (Under Mono only
+		/// the process's first message loop ends on it; the thread is left to the end of the run.)
 		/// </summary>
 		public void Dispose() {
-			if (mThread.IsAlive) {
+			if (!Context.AFSMainForm.IsDisposed) {
 				Invoke(delegate() {
 					Field<ToolStripMenuItem>("exitToolStripMenuItem").PerformClick();
 				});
-				mThread.Join(10000);
 			}
 		}
 
