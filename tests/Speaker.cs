@@ -35,13 +35,18 @@ namespace Tests {
 		}
 
 		/// <summary>
-		/// setup runs on the UI thread after the settings are reset, before the context is made.
+		/// setup runs on the UI thread after the settings are reset (unless reset is false), before
+		/// the context is made. The last update check is set to now, so that no test asks the
+		/// update URL unless its setup says so.
 		/// </summary>
-		public Speaker(Action setup) {
+		public Speaker(Action setup, bool reset = true) {
 			int logStart = sLog.Lines.Count;
 			ManualResetEvent ready = new ManualResetEvent(false);
 			Thread thread = new Thread(delegate() {
-				AirfoilServer.Properties.Settings.Default.Reset();
+				if (reset) {
+					AirfoilServer.Properties.Settings.Default.Reset();
+					AirfoilServer.Properties.Settings.Default.LastUpdateCheck = DateTime.Now;
+				}
 				if (setup != null) {
 					setup();
 				}

@@ -56,6 +56,7 @@ namespace AirfoilServer {
 		public void Stop() {
 			if (mTimeTimer != null) {
 				mTimeTimer.Stop();
+				mTimeTimer.Dispose();
 			}
 			mServer.Stop();
 		}

@@ -147,6 +147,9 @@ namespace AirfoilServer.GUI
 		override protected void OnClosed(EventArgs e)
 		{
 			mServerController.Stop();
+			// Mono finalizes the tray icon again at exit even after it is disposed, and then fails
+			// or hangs talking to the X server.
+			GC.SuppressFinalize(notifyIcon);
 
 			base.OnClosed(e);
 		}
