@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using AirfoilServer;
+using AirfoilServer.GUI;
 using Xunit;
 
 namespace Tests {
@@ -45,6 +49,50 @@ namespace Tests {
 			}
 			if (taken != null) {
 				taken.Stop();
+			}
+		}
+	
+		[Fact]
+		public void DebugOptionsStartAtTheSavedLevelAndLoggingFollowsTheEnabledLevel() {
+			AirfoilServer.Properties.Settings.Default.DebugLevel = 2;
+			using (AFSDebugOptions options = new AFSDebugOptions()) {
+				Assert.Equal(2, options.DebugLevel);
+				options.Controls.OfType<ComboBox>().Single().SelectedIndex = 3;
+				Assert.Equal(3, options.DebugLevel);
+			}
+			AirfoilServer.Properties.Settings.Default.Reload();
+
+			int start = Speaker.Log.Count;
+			AFSLogging.Enable(1);
+			AFSLogging.Write(2, "verbose {0}", 2);
+			AFSLogging.Write("normal {0}", 1);
+			AFSLogging.Write(0, "always {0}", 0);
+			AFSLogging.Enable(0);
+			AFSLogging.Write("normal {0}", 1);
+			List<string> written = Speaker.Log.GetRange(start, Speaker.Log.Count - start);
+			Assert.Equal(new[] { "normal 1", "always 0" }, written.Where(line => line.StartsWith("normal") || line.StartsWith("always") || line.StartsWith("verbose")));
+		}
+
+		[Fact]
+		public void AnExceptionOnTheUIThreadIsLoggedAndShown() {
+			using (Speaker speaker = new Speaker(UnhandledExceptionHandler.Install)) {
+				int start = Speaker.Log.Count;
+				// Window messages are where the UI thread's exceptions arise; a BeginInvoke keeps its own.
+				speaker.Invoke(delegate() {
+					Label label = speaker.Field<Label>("serverLabel");
+					PaintEventHandler fail = null;
+					fail = delegate(object sender, PaintEventArgs e) {
+						label.Paint -= fail;
+						throw new InvalidOperationException("test failure");
+					};
+					label.Paint += fail;
+					label.Invalidate();
+				});
+				Form box = null;
+				Assert.True(Speaker.Wait(() => (box = speaker.Invoke(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "MessageBoxForm"))) != null, 3000), "no message box");
+				Assert.Contains("Unhandled exception: System.InvalidOperationException: test failure", Speaker.Log.GetRange(start, Speaker.Log.Count - start).FirstOrDefault(line => line.StartsWith("Unhandled")));
+				speaker.Invoke(() => box.Close());
+				Assert.Equal("Waiting...", speaker.Invoke(() => speaker.Field<Label>("serverLabel").Text));
 			}
 		}
 	}

@@ -29,6 +29,10 @@ namespace Tests {
 		static Speaker() {
 			Environment.SetEnvironmentVariable("DSOUND_CAPTURE", CapturePath);
 			Console.SetOut(sLog);
+			// Mono's synchronization contexts for Windows Forms all post through a control of the
+			// process's first UI thread, whose loop the first speaker's Exit ends; without them, a
+			// web request completes on the thread pool, as the update check expects.
+			WindowsFormsSynchronizationContext.AutoInstall = false;
 		}
 
 		public Speaker() : this(null) {
@@ -44,8 +48,7 @@ namespace Tests {
 			ManualResetEvent ready = new ManualResetEvent(false);
 			Thread thread = new Thread(delegate() {
 				if (reset) {
-					AirfoilServer.Properties.Settings.Default.Reset();
-					AirfoilServer.Properties.Settings.Default.LastUpdateCheck = DateTime.Now;
+					ResetSettings();
 				}
 				if (setup != null) {
 					setup();
@@ -67,6 +70,19 @@ namespace Tests {
 			thread.Start();
 			ready.WaitOne();
 			Port = int.Parse(WaitForLine(@"^NetService: published .* port (\d+)", logStart).Groups[1].Value);
+		}
+
+		/// <summary>
+		/// Every setting back at its default, saved. (Mono's Reset reloads what was saved.) The last
+		/// update check is now, so that no test asks the update URL unless its setup says so.
+		/// </summary>
+		public static void ResetSettings() {
+			AirfoilServer.Properties.Settings settings = AirfoilServer.Properties.Settings.Default;
+			foreach (System.Configuration.SettingsProperty property in settings.Properties) {
+				settings[property.Name] = System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString((string)property.DefaultValue);
+			}
+			settings.LastUpdateCheck = DateTime.Now;
+			settings.Save();
 		}
 
 		public static List<string> Log {

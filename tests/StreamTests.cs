@@ -6,7 +6,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Reflection;
 using AirfoilServer.AirTunes;
+using AirfoilServer.GUI;
+using AirfoilServer.SpecMeter;
 using Xunit;
 
 namespace Tests {
@@ -136,11 +139,11 @@ namespace Tests {
 				DateTime syncedTime = DateTime.Now.AddSeconds(3.5);
 				int requests = sender.TimingRequests;
 				Assert.True(Speaker.Wait(() => sender.TimingRequests > requests, 4000), "no second timing request");
-				Assert.True(Speaker.Wait(() => Peak(Speaker.Captured(start)) > 0, 5000), "nothing played");
+				byte[] head = Fixtures.ReadWavPcm("tone.wav").Skip(4).Take(1408).ToArray();
+				byte[] captured = null;
+				Assert.True(Speaker.Wait(() => Find(captured = Speaker.Captured(start), head) >= 0, 5000), "nothing played");
 				// The capture grows in real time, so its end is now.
-				byte[] captured = Speaker.Captured(start);
-				int onset = Find(captured, Fixtures.ReadWavPcm("tone.wav").Skip(4).Take(1408).ToArray()) - 4;
-				DateTime played = DateTime.Now.AddSeconds(-(captured.Length - onset) / 176400.0);
+				DateTime played = DateTime.Now.AddSeconds(-(captured.Length - Find(captured, head) + 4) / 176400.0);
 				Assert.InRange((played - syncedTime).TotalSeconds, 0.25 - 0.1, 0.25 + 0.1);
 			}
 		}
@@ -243,12 +246,15 @@ namespace Tests {
 		}
 
 		[Fact]
-		public void HealthFallsWhenPacketsStopAndComesBack() {
+		public void HealthFallsWhenPacketsStopAndComesBackInTheLabelsColours() {
 			using (Speaker speaker = KeyedSpeaker())
 			using (Sender sender = new Sender(speaker.Port)) {
 				List<AFSConnectionHealth> changes = new List<AFSConnectionHealth>();
+				List<Color> colours = new List<Color>();
 				speaker.Invoke(() => speaker.Controller.CurrentConnectionHealthDidChange += delegate {
 					changes.Add(speaker.Controller.CurrentConnection.Health);
+					colours.Add(speaker.Field<Label>("statusLabel").ForeColor);
+					Assert.Equal(colours.Last(), speaker.Field<Label>("serverLabel").ForeColor);
 				});
 				Assert.Equal(200, sender.Connect(sKey).Status);
 				sender.Stream(sTone.Take(10).ToList(), 100, 0.3);
@@ -257,6 +263,7 @@ namespace Tests {
 				sender.Audio(110, 110 * 352, sTone[10]);
 				Assert.True(Speaker.Wait(() => speaker.Invoke(() => changes.Count) == 3, 1000), "not healthy again");
 				Assert.Equal(new[] { AFSConnectionHealth.Unhappy, AFSConnectionHealth.Dead, AFSConnectionHealth.Healthy }, speaker.Invoke(() => changes.ToArray()));
+				Assert.Equal(new[] { Color.Yellow, Color.Red, Color.White }, speaker.Invoke(() => colours.ToArray()));
 			}
 		}
 
@@ -282,6 +289,37 @@ namespace Tests {
 				}
 				Assert.True(Speaker.Wait(() => Peak(Speaker.Captured(start)) > 16000, 3000), "good packets did not play");
 				Assert.DoesNotContain(sender.ResendRequests, request => request[0] == 100);
+			}
+		}
+	
+		[Fact]
+		public void TheSliderSetsTheVolumeAndTheMetersShowTheTone() {
+			using (Speaker speaker = KeyedSpeaker()) {
+				StyledTrackBar slider = speaker.Field<StyledTrackBar>("volumeSlider");
+				FXSpecMetersView meters = speaker.Field<FXSpecMetersView>("fxSpecMetersView");
+				Func<float[]> bars = () => speaker.Invoke(() => (float[])typeof(FXSpecMetersView).GetField("mNewResults", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(meters));
+				Assert.False(speaker.Invoke(() => slider.Enabled));
+				Assert.Equal(0, speaker.Invoke(() => slider.Value));
+
+				Sender sender = new Sender(speaker.Port);
+				Assert.Equal(200, sender.Connect(sKey).Status);
+				Assert.True(Speaker.Wait(() => speaker.Invoke(() => slider.Enabled), 2000));
+				Assert.Equal(1, speaker.Invoke(() => slider.Value));
+				speaker.Invoke(() => slider.Value = 0.5f);
+				Assert.Equal(0.5, speaker.Invoke(() => speaker.Controller.CurrentConnection.PlaybackVolume), 3);
+
+				// 1002 Hz is in band 10 of 21, from 40 Hz to 20 kHz on a log scale.
+				sender.Stream(sTone, 100, 0.3);
+				Assert.True(Speaker.Wait(() => bars() != null && bars()[10] > 0.8f, 2000), "the tone's band did not rise");
+				// Until the meters' window is all tone, its onset spreads over every band.
+				Thread.Sleep(200);
+				float[] shown = bars();
+				Assert.All(shown.Take(9).Concat(shown.Skip(12)), bar => Assert.True(bar < 0.1f));
+
+				Assert.Equal(200, sender.Request("TEARDOWN").Status);
+				Assert.True(Speaker.Wait(() => bars() == null, 2000), "the meters did not clear");
+				Assert.False(speaker.Invoke(() => slider.Enabled));
+				sender.Dispose();
 			}
 		}
 	}

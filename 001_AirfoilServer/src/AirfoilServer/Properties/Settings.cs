@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration;
 
 namespace AirfoilServer.Properties {
@@ -11,6 +12,22 @@ namespace AirfoilServer.Properties {
 
 		public static Settings Default {
 			get { return defaultInstance; }
+		}
+
+		/// <summary>
+		/// The settings that windows are bound to. Mono's data binding follows a source property
+		/// only through its Changed event, not through PropertyChanged.
+		/// </summary>
+		public event EventHandler AlwaysOnTopChanged;
+		public event EventHandler PasswordEnabledChanged;
+
+		protected override void OnPropertyChanged(object sender, PropertyChangedEventArgs e) {
+			base.OnPropertyChanged(sender, e);
+			EventHandler changed = e.PropertyName == "AlwaysOnTop" ? AlwaysOnTopChanged
+				: e.PropertyName == "PasswordEnabled" ? PasswordEnabledChanged : null;
+			if (changed != null) {
+				changed(this, EventArgs.Empty);
+			}
 		}
 
 		[UserScopedSetting, DefaultSettingValue("0")]
