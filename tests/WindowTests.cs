@@ -111,12 +111,11 @@ namespace Tests {
 					Assert.True(speaker.Invoke(() => speaker.Context.AFSMainForm.TopMost));
 					AFSConfigWindow window = OpenPreferences(speaker, out shown);
 					Assert.Equal(new object[] { true, "Porch", "new", false, true, true, true }, shown);
-					Assert.True(speaker.Invoke(delegate() {
+					speaker.Invoke(delegate() {
 						Get<CheckBox>(window, "requirePasswordCheckBox").Checked = true;
 						Get<CheckBox>(window, "startAtLoginCheckBox").Checked = false;
-						return Get<TextBox>(window, "passwordTextBox").Enabled;
-					}));
-					speaker.Invoke(window.Close);
+						window.Close();
+					});
 					Speaker.WaitForLine(@"^NetService: published ""\w+@Porch"" .* pw=true( |$)", logStart);
 					Assert.Null(run.GetValue(Product));
 				}

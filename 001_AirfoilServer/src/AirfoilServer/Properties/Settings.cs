@@ -15,18 +15,17 @@ namespace AirfoilServer.Properties {
 		}
 
 		/// <summary>
-		/// The settings that windows are bound to. Mono's data binding follows a source property
-		/// only through its Changed event, not through PropertyChanged.
+		/// Mono's data binding follows a source property only through its Changed event, not
+		/// through PropertyChanged; the main window's TopMost follows AlwaysOnTop by it. (The
+		/// preferences' password box is bound both ways to PasswordEnabled, and a modal window
+		/// under Mono disables it and so writes false back; that setting has no Changed event.)
 		/// </summary>
 		public event EventHandler AlwaysOnTopChanged;
-		public event EventHandler PasswordEnabledChanged;
 
 		protected override void OnPropertyChanged(object sender, PropertyChangedEventArgs e) {
 			base.OnPropertyChanged(sender, e);
-			EventHandler changed = e.PropertyName == "AlwaysOnTop" ? AlwaysOnTopChanged
-				: e.PropertyName == "PasswordEnabled" ? PasswordEnabledChanged : null;
-			if (changed != null) {
-				changed(this, EventArgs.Empty);
+			if (e.PropertyName == "AlwaysOnTop" && AlwaysOnTopChanged != null) {
+				AlwaysOnTopChanged(this, EventArgs.Empty);
 			}
 		}
 
