@@ -198,7 +198,14 @@ namespace Tests {
 					Form window = OpenForm(speaker, form => form is UpdateWindow, 300);
 					if (window != null) {
 						Assert.Matches(@"(?s) is 99\.0\..*Plays louder", speaker.Invoke(() => Get<Label>(window, "infoLabel").Text));
-						speaker.Invoke(window.Close);
+						// Later, inside its panel where it can be clicked, closes it.
+						Assert.True(speaker.Invoke(delegate() {
+							Button later = Get<Button>(window, "laterButton");
+							bool shown = later.Parent.ClientRectangle.Contains(later.Bounds);
+							later.PerformClick();
+							return shown;
+						}));
+						Assert.True(Speaker.Wait(() => speaker.Invoke(() => window.IsDisposed), 2000));
 						happened.Add("offered");
 					}
 				}

@@ -132,7 +132,6 @@ namespace AirfoilServer.ApplicationSupport {
             // 
             // panel2
             // 
-            panel2.AutoSize = true;
             panel2.Controls.Add(downloadButton);
             panel2.Controls.Add(moreInfoButton);
             panel2.Controls.Add(laterButton);
