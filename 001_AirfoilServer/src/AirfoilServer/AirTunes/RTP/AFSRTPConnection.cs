@@ -12,7 +12,7 @@ namespace AirfoilServer.AirTunes.RTP {
 	/// </summary>
 	abstract class AFSRTPConnection {
 		protected UdpClient mUdpClient;
-		AFSSyncCloseSignaler mCloseSignaler;
+		protected AFSSyncCloseSignaler mCloseSignaler;
 
 		public AFSRTPConnection(AFSSyncCloseSignaler closeSignaler) {
 			mCloseSignaler = closeSignaler;

@@ -13,12 +13,9 @@ namespace AirfoilServer.AirTunes.RTP {
 		const byte kRTPTimingReplyPayloadType = 83;
 		const int kRequestInterval = 3000;
 
-		AFSSyncCloseSignaler mCloseSignaler;
-
 		public event TimingDeltaEventHandler TimingDelta;
 
 		public AFSRTPTimingConnection(AFSSyncCloseSignaler closeSignaler) : base(closeSignaler) {
-			mCloseSignaler = closeSignaler;
 		}
 
 		public IPEndPoint RemoteAddress {
