@@ -131,7 +131,14 @@ namespace Tests {
 		/// A private field of the main window, such as one of its controls.
 		/// </summary>
 		public T Field<T>(string name) {
-			return (T)Context.AFSMainForm.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Context.AFSMainForm);
+			return Get<T>(Context.AFSMainForm, name);
+		}
+
+		/// <summary>
+		/// A private field of any object.
+		/// </summary>
+		public static T Get<T>(object target, string name) {
+			return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
 		}
 
 		/// <summary>

@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Reflection;
 using AirfoilServer.AirTunes;
 using AirfoilServer.GUI;
 using AirfoilServer.SpecMeter;
@@ -297,7 +296,7 @@ namespace Tests {
 			using (Speaker speaker = KeyedSpeaker()) {
 				StyledTrackBar slider = speaker.Field<StyledTrackBar>("volumeSlider");
 				FXSpecMetersView meters = speaker.Field<FXSpecMetersView>("fxSpecMetersView");
-				Func<float[]> bars = () => speaker.Invoke(() => (float[])typeof(FXSpecMetersView).GetField("mNewResults", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(meters));
+				Func<float[]> bars = () => speaker.Invoke(() => Speaker.Get<float[]>(meters, "mNewResults"));
 				Assert.False(speaker.Invoke(() => slider.Enabled));
 				Assert.Equal(0, speaker.Invoke(() => slider.Value));
 

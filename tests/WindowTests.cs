@@ -29,10 +29,6 @@ namespace Tests {
 		static readonly string Product = typeof(Program).Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
 		static readonly string Version = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
 
-		static T Get<T>(object target, string name) {
-			return (T)target.GetType().GetField(name, Private).GetValue(target);
-		}
-
 		static ToolStripMenuItem Item(Speaker speaker, string pattern) {
 			return speaker.Field<ContextMenuStrip>("notifyContextMenu").Items.OfType<ToolStripMenuItem>().Single(item => Regex.IsMatch(item.Text, pattern));
 		}
@@ -69,8 +65,8 @@ namespace Tests {
 				Item(speaker, "^Preferences").PerformClick();
 				return Program.ConfigWindow;
 			});
-			shown = speaker.Invoke(() => new object[] { window.Visible, Get<TextBox>(window, "nameTextBox").Text, Get<TextBox>(window, "passwordTextBox").Text }
-				.Concat(new string[] { "requirePassword", "startAtLogin", "stayOntop", "autoUpdate" }.Select(box => (object)Get<CheckBox>(window, box + "CheckBox").Checked)).ToArray());
+			shown = speaker.Invoke(() => new object[] { window.Visible, Speaker.Get<TextBox>(window, "nameTextBox").Text, Speaker.Get<TextBox>(window, "passwordTextBox").Text }
+				.Concat(new string[] { "requirePassword", "startAtLogin", "stayOntop", "autoUpdate" }.Select(box => (object)Speaker.Get<CheckBox>(window, box + "CheckBox").Checked)).ToArray());
 			return window;
 		}
 
@@ -91,10 +87,10 @@ namespace Tests {
 					Assert.Equal(new object[] { true, "Kitchen", "old", false, false, false, false }, shown);
 					Assert.False(speaker.Invoke(() => speaker.Context.AFSMainForm.TopMost));
 					speaker.Invoke(delegate() {
-						Get<TextBox>(window, "nameTextBox").Text = "Porch";
-						Get<TextBox>(window, "passwordTextBox").Text = "new";
+						Speaker.Get<TextBox>(window, "nameTextBox").Text = "Porch";
+						Speaker.Get<TextBox>(window, "passwordTextBox").Text = "new";
 						foreach (string box in new string[] { "startAtLogin", "stayOntop", "autoUpdate" }) {
-							Get<CheckBox>(window, box + "CheckBox").Checked = true;
+							Speaker.Get<CheckBox>(window, box + "CheckBox").Checked = true;
 						}
 					});
 					Assert.True(speaker.Invoke(() => speaker.Context.AFSMainForm.TopMost));
@@ -112,8 +108,8 @@ namespace Tests {
 					AFSConfigWindow window = OpenPreferences(speaker, out shown);
 					Assert.Equal(new object[] { true, "Porch", "new", false, true, true, true }, shown);
 					speaker.Invoke(delegate() {
-						Get<CheckBox>(window, "requirePasswordCheckBox").Checked = true;
-						Get<CheckBox>(window, "startAtLoginCheckBox").Checked = false;
+						Speaker.Get<CheckBox>(window, "requirePasswordCheckBox").Checked = true;
+						Speaker.Get<CheckBox>(window, "startAtLoginCheckBox").Checked = false;
 						window.Close();
 					});
 					Speaker.WaitForLine(@"^NetService: published ""\w+@Porch"" .* pw=true( |$)", logStart);
@@ -193,14 +189,14 @@ namespace Tests {
 				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)server.Listener.LocalEndpoint).Port + "/");
 			})) {
 				if (Speaker.Wait(() => server.Requests.Count > count, autoCheck ? 5000 : 300)) {
-					Assert.Matches("^GET " + Regex.Escape(Get<string>(speaker.Field<object>("mUpdateChecker"), "mUpdateURL")) + @" HTTP/1\.[01]$", server.Requests[count]);
+					Assert.Matches("^GET " + Regex.Escape(Speaker.Get<string>(speaker.Field<object>("mUpdateChecker"), "mUpdateURL")) + @" HTTP/1\.[01]$", server.Requests[count]);
 					happened.Add("asked");
 					Form window = OpenForm(speaker, form => form is UpdateWindow, 300);
 					if (window != null) {
-						Assert.Matches(@"(?s) is 99\.0\..*Plays louder", speaker.Invoke(() => Get<Label>(window, "infoLabel").Text));
+						Assert.Matches(@"(?s) is 99\.0\..*Plays louder", speaker.Invoke(() => Speaker.Get<Label>(window, "infoLabel").Text));
 						// Later, inside its panel where it can be clicked, closes it.
 						Assert.True(speaker.Invoke(delegate() {
-							Button later = Get<Button>(window, "laterButton");
+							Button later = Speaker.Get<Button>(window, "laterButton");
 							bool shown = later.Parent.ClientRectangle.Contains(later.Bounds);
 							later.PerformClick();
 							return shown;
@@ -303,7 +299,7 @@ namespace Tests {
 						ClickLater(speaker, link[0]);
 						Form message = OpenForm(speaker, IsMessageBox, 5000);
 						Assert.NotNull(message);
-						Assert.EndsWith(" " + link[1], speaker.Invoke(() => Get<string>(message, "msgbox_text")));
+						Assert.EndsWith(" " + link[1], speaker.Invoke(() => Speaker.Get<string>(message, "msgbox_text")));
 						speaker.Invoke(message.Close);
 						Assert.True(Speaker.Wait(() => OpenForm(speaker, IsMessageBox, 0) == null, 2000), "message box not closed");
 					}
