@@ -25,9 +25,8 @@ namespace Tests {
 	public class WindowTests {
 		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 		static readonly Settings S = Settings.Default;
-		// What Application.ProductName and ProductVersion give the program's own code here.
+		// What Application.ProductName gives the program's own code here.
 		static readonly string Product = typeof(Program).Assembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
-		static readonly string Version = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
 
 		static ToolStripMenuItem Item(Speaker speaker, string pattern) {
 			return speaker.Field<ContextMenuStrip>("notifyContextMenu").Items.OfType<ToolStripMenuItem>().Single(item => Regex.IsMatch(item.Text, pattern));
@@ -281,16 +280,20 @@ namespace Tests {
 					Assert.True(speaker.Invoke(() => about.Modal));
 					Assert.Equal(AirfoilServer.Properties.Resources.AboutBox.Size, speaker.Invoke(() => about.BackgroundImage.Size));
 					Control scroller = speaker.Invoke(() => about.Controls[0]);
-					Assert.Contains("<b>" + Product + "\nVersion " + Version, string.Join("\n", (string[])scroller.GetType().GetProperty("Lines").GetValue(scroller)));
+					Assert.Equal(new string[] { "<b>" + Product, "Version 1.0.0" }, ((string[])scroller.GetType().GetProperty("Lines").GetValue(scroller)).Take(2));
 					speaker.Invoke(about.Close);
 					Assert.True(Speaker.Wait(() => about.IsDisposed, 2000), "About box not closed");
 
-					// Mono's help call runs MONO_HELP_VIEWER with the file.
-					Script(Path.Combine(folder, "viewer"), "echo \"$@\" > " + folder + "/help");
+					// Mono's help call runs MONO_HELP_VIEWER with the file's name, which the viewer
+					// finds in the folder the program starts in, the one that holds the program.
+					Script(Path.Combine(folder, "viewer"), "printf '%s\\n' \"$(pwd)\" \"$@\" > " + folder + "/help");
 					Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", Path.Combine(folder, "viewer"));
 					ClickLater(speaker, "Manual");
 					Assert.True(Speaker.Wait(() => File.Exists(Path.Combine(folder, "help")), 5000), "no help viewer");
-					Assert.Matches(@"^\w+Speakers\.chm\n$", File.ReadAllText(Path.Combine(folder, "help")));
+					string[] help = File.ReadAllLines(Path.Combine(folder, "help"));
+					Assert.Equal(Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath), help[0]);
+					Assert.Matches(@"^\w+Speakers\.chm$", help[1]);
+					Assert.Equal("ITSF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(help)), 0, 4));
 
 					// Mono 6.8 starts no browser for an address (it finds xdg-open but does not run
 					// it), so the address is shown.
