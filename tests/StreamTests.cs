@@ -209,7 +209,10 @@ namespace Tests {
 				Assert.Equal(200, sender.Connect(sKey).Status);
 				long start = Speaker.CaptureLength;
 				sender.Stream(sTone, 100, 1.5);
-				Thread.Sleep(300);
+				// The speaker takes a few hundred ms to decrypt and decode the packets; the flush
+				// follows the last one, well before the first is due to play.
+				object player = Speaker.Get<object>(Speaker.Get<object>(speaker.Invoke(() => speaker.Controller.CurrentConnection), "mAudioConnection"), "mPlayer");
+				Assert.True(Speaker.Wait(() => Speaker.Get<ushort>(player, "mLastSeqNum") == 224, 1000), "the stream was not received");
 				Assert.Equal(200, sender.Request("FLUSH", null, null, "RTP-Info: seq=225;rtptime=79200").Status);
 				Thread.Sleep(3000);
 				Assert.Equal(0, Peak(Speaker.Captured(start)));
