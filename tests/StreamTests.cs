@@ -313,9 +313,9 @@ namespace Tests {
 				// 1002 Hz is in band 10 of 21, from 40 Hz to 20 kHz on a log scale.
 				sender.Stream(sTone, 100, 0.3);
 				Assert.True(Speaker.Wait(() => bars() != null && bars()[10] > 0.8f, 2000), "the tone's band did not rise");
-				// Until the meters' window is all tone, its onset spreads over every band.
-				Thread.Sleep(200);
-				float[] shown = bars();
+				// Until the meters' window is all tone (the next fill), its onset spreads over every band.
+				float[] shown = null;
+				Speaker.Wait(() => (shown = bars()).Take(9).Concat(shown.Skip(12)).All(bar => bar < 0.1f), 1000);
 				Assert.All(shown.Take(9).Concat(shown.Skip(12)), bar => Assert.True(bar < 0.1f));
 
 				Assert.Equal(200, sender.Request("TEARDOWN").Status);
