@@ -467,8 +467,8 @@ namespace AirfoilServer.AirTunes.RTP.Audio {
 			// fill directly from the sample buffer
 			FillFromSampleBuffer(fillBuffer, ref fillBufferIndex);
 
-			// run the fill algorithm
-			DoFillBuffer(playbackTime, fillBuffer, ref fillBufferIndex);
+			// run the fill algorithm from the time at which the bytes left over from the last fill end
+			DoFillBuffer(playbackTime + fillBufferIndex / mBytesPerSec, fillBuffer, ref fillBufferIndex);
 
 			AFSLogging.Write(3, "FillBuffer is {0} and index is {1}", fillBuffer.Length, fillBufferIndex);
 			// Builds a 128-cell log picture of the ring: + for the write span, P/W for cursors
