@@ -54,6 +54,8 @@ namespace Tests {
 	
 		[Fact]
 		public void DebugOptionsStartAtTheSavedLevelAndLoggingFollowsTheEnabledLevel() {
+			// Speaker's settings for Mono's Windows Forms come before its first window.
+			int start = Speaker.Log.Count;
 			AirfoilServer.Properties.Settings.Default.DebugLevel = 2;
 			using (AFSDebugOptions options = new AFSDebugOptions()) {
 				Assert.Equal(2, options.DebugLevel);
@@ -62,7 +64,6 @@ namespace Tests {
 			}
 			AirfoilServer.Properties.Settings.Default.Reload();
 
-			int start = Speaker.Log.Count;
 			AFSLogging.Enable(1);
 			AFSLogging.Write(2, "verbose {0}", 2);
 			AFSLogging.Write("normal {0}", 1);

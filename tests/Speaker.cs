@@ -28,6 +28,9 @@ namespace Tests {
 
 		static Speaker() {
 			Environment.SetEnvironmentVariable("DSOUND_CAPTURE", CapturePath);
+			// Mono's X11 input method is not safe with windows on several UI threads, one for each
+			// speaker here: with it, the process crashes at times in XFilterEvent.
+			Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
 			Console.SetOut(sLog);
 			// Mono's synchronization contexts for Windows Forms all post through a control of the
 			// process's first UI thread, whose loop the first speaker's Exit ends; without them, a
