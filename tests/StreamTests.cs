@@ -67,6 +67,14 @@ namespace Tests {
 		}
 
 		/// <summary>
+		/// The sequence number of the last new audio packet that the speaker has taken in.
+		/// </summary>
+		static ushort LastSequenceNumber(Speaker speaker) {
+			object player = Speaker.Get<object>(Speaker.Get<object>(speaker.Invoke(() => speaker.Controller.CurrentConnection), "mAudioConnection"), "mPlayer");
+			return Speaker.Get<ushort>(player, "mLastSeqNum");
+		}
+
+		/// <summary>
 		/// The largest sample of 16-bit PCM.
 		/// </summary>
 		static int Peak(byte[] pcm) {
@@ -157,16 +165,18 @@ namespace Tests {
 				sender.Stream(sTone, 100, 0.8, 10, 11);
 				Assert.True(Speaker.Wait(() => sender.ResendRequests.Count > 0, 1000), "no resend request");
 				Assert.Equal(new int[] { 110, 2 }, sender.ResendRequests[0]);
-				// Asked again, whole or in part, until it comes.
-				Assert.All(sender.ResendRequests, request => Assert.True(request[0] >= 110 && request[0] + request[1] <= 112));
 
 				sender.Audio(110, 110 * 352, sTone[10]);
 				sender.Audio(111, 111 * 352, sTone[11]);
+				// Each new packet that the speaker takes in may ask again; the resent ones follow the last.
+				Assert.True(Speaker.Wait(() => LastSequenceNumber(speaker) == 224, 1000), "the stream was not received");
 				Thread.Sleep(200);
 				int asked = sender.ResendRequests.Count;
 				sender.Audio(225, 225 * 352, sTone[0]);
 				Thread.Sleep(200);
 				Assert.Equal(asked, sender.ResendRequests.Count);
+				// Asked again, whole or in part, until it came.
+				Assert.All(sender.ResendRequests, request => Assert.True(request[0] >= 110 && request[0] + request[1] <= 112));
 
 				Assert.Equal(pcm, CapturedSignal(start, pcm));
 			}
@@ -211,8 +221,7 @@ namespace Tests {
 				sender.Stream(sTone, 100, 1.5);
 				// The speaker takes a few hundred ms to decrypt and decode the packets; the flush
 				// follows the last one, well before the first is due to play.
-				object player = Speaker.Get<object>(Speaker.Get<object>(speaker.Invoke(() => speaker.Controller.CurrentConnection), "mAudioConnection"), "mPlayer");
-				Assert.True(Speaker.Wait(() => Speaker.Get<ushort>(player, "mLastSeqNum") == 224, 1000), "the stream was not received");
+				Assert.True(Speaker.Wait(() => LastSequenceNumber(speaker) == 224, 1000), "the stream was not received");
 				Assert.Equal(200, sender.Request("FLUSH", null, null, "RTP-Info: seq=225;rtptime=79200").Status);
 				Thread.Sleep(3000);
 				Assert.Equal(0, Peak(Speaker.Captured(start)));
