@@ -262,10 +262,11 @@ namespace Tests {
 			using (Sender sender = new Sender(speaker.Port)) {
 				List<AFSConnectionHealth> changes = new List<AFSConnectionHealth>();
 				List<Color> colours = new List<Color>();
+				List<Color> serverColours = new List<Color>();
 				speaker.Invoke(() => speaker.Controller.CurrentConnectionHealthDidChange += delegate {
 					changes.Add(speaker.Controller.CurrentConnection.Health);
 					colours.Add(speaker.Field<Label>("statusLabel").ForeColor);
-					Assert.Equal(colours.Last(), speaker.Field<Label>("serverLabel").ForeColor);
+					serverColours.Add(speaker.Field<Label>("serverLabel").ForeColor);
 				});
 				Assert.Equal(200, sender.Connect(sKey).Status);
 				sender.Stream(sTone.Take(10).ToList(), 100, 0.3);
@@ -275,6 +276,7 @@ namespace Tests {
 				Assert.True(Speaker.Wait(() => speaker.Invoke(() => changes.Count) == 3, 1000), "not healthy again");
 				Assert.Equal(new[] { AFSConnectionHealth.Unhappy, AFSConnectionHealth.Dead, AFSConnectionHealth.Healthy }, speaker.Invoke(() => changes.ToArray()));
 				Assert.Equal(new[] { Color.Yellow, Color.Red, Color.White }, speaker.Invoke(() => colours.ToArray()));
+				Assert.Equal(new[] { Color.Yellow, Color.Red, Color.White }, speaker.Invoke(() => serverColours.ToArray()));
 			}
 		}
 
