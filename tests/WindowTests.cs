@@ -4,8 +4,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -126,13 +129,15 @@ namespace Tests {
 		}
 
 		/// <summary>
-		/// A proxy on 127.0.0.1 that records each request line and answers with Response, the asked
-		/// bundle id in place of {0}.
+		/// A proxy on 127.0.0.1 that opens each CONNECT tunnel to itself, as a TLS server with the
+		/// certificate of Fixtures/update.pfx, records the request line sent through the tunnel and
+		/// answers with Response, the asked bundle id in place of {0}.
 		/// </summary>
 		class UpdateServer : IDisposable {
 			public readonly List<string> Requests = new List<string>();
 			public volatile string Response;
 			public readonly TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+			public static readonly X509Certificate2 Certificate = new X509Certificate2(Fixtures.PathOf("update.pfx"), "");
 
 			public UpdateServer() {
 				Listener.Start();
@@ -141,11 +146,18 @@ namespace Tests {
 						while (true) {
 							using (TcpClient client = Listener.AcceptTcpClient()) {
 								StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+								while (!string.IsNullOrEmpty(reader.ReadLine())) {
+								}
+								byte[] connected = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+								client.GetStream().Write(connected, 0, connected.Length);
+								SslStream tunnel = new SslStream(client.GetStream());
+								tunnel.AuthenticateAsServer(Certificate);
+								reader = new StreamReader(tunnel, Encoding.ASCII);
 								string request = reader.ReadLine();
 								while (!string.IsNullOrEmpty(reader.ReadLine())) {
 								}
 								byte[] data = Encoding.UTF8.GetBytes(string.Format(Response, Regex.Match(request, @"bundleid=([^ &]+)").Groups[1].Value));
-								client.GetStream().Write(data, 0, data.Length);
+								tunnel.Write(data, 0, data.Length);
 								lock (Requests) {
 									Requests.Add(request);
 								}
@@ -153,6 +165,8 @@ namespace Tests {
 						}
 					} catch (SocketException) {
 					} catch (ObjectDisposedException) {
+					} catch (IOException) {
+					} catch (AuthenticationException) {
 					}
 				}) { IsBackground = true }.Start();
 			}
@@ -188,7 +202,7 @@ namespace Tests {
 				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)server.Listener.LocalEndpoint).Port + "/");
 			})) {
 				if (Speaker.Wait(() => server.Requests.Count > count, autoCheck ? 5000 : 300)) {
-					Assert.Matches("^GET " + Regex.Escape(Speaker.Get<string>(speaker.Field<object>("mUpdateChecker"), "mUpdateURL")) + @" HTTP/1\.[01]$", server.Requests[count]);
+					Assert.Matches("^GET " + Regex.Escape(new Uri(Speaker.Get<string>(speaker.Field<object>("mUpdateChecker"), "mUpdateURL")).PathAndQuery) + @" HTTP/1\.[01]$", server.Requests[count]);
 					happened.Add("asked");
 					Form window = OpenForm(speaker, form => form is UpdateWindow, 300);
 					if (window != null) {
@@ -217,6 +231,8 @@ namespace Tests {
 		[Fact]
 		public void AnOverdueUpdateCheckAsksTheUpdateUrlAndOffersOnlyANewerVersion() {
 			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			// The update server's certificate is trusted, as a CA's would be; the check asks it only over TLS.
+			ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.GetCertHashString() == UpdateServer.Certificate.GetCertHashString();
 			try {
 				using (UpdateServer server = new UpdateServer()) {
 					Assert.Equal("asked offered saved", Check(server, Plist("99.0")));
@@ -229,6 +245,7 @@ namespace Tests {
 			} finally {
 				Speaker.ResetSettings();
 				WebRequest.DefaultWebProxy = proxy;
+				ServicePointManager.ServerCertificateValidationCallback = null;
 			}
 		}
 

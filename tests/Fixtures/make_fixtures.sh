@@ -1,5 +1,5 @@
 #!/bin/sh
-# Regenerates the ALAC fixtures in this directory (needs ffmpeg, ffprobe, python3):
+# Regenerates the fixtures in this directory (needs ffmpeg, ffprobe, python3, openssl):
 #   tone.wav / tone.frames    1002.27 Hz sine (1000 cycles in 44000 frames) at -6 dBFS, 44100 Hz 16-bit stereo
 #   mixed.wav / mixed.frames  correlated stereo, full-scale white noise, silence, a sweep; 22000 frames
 # A .frames file holds the ALAC frames in order, each as a 2-byte big-endian length and the frame's bytes.
@@ -68,3 +68,9 @@ for name in ('tone', 'mixed'):
             out += len(frame).to_bytes(2, 'big') + frame
     open(name + '.frames', 'wb').write(out)
 PY
+
+# update.pfx: a self-signed certificate for www.symeza.net with its key, no password, in the PKCS#12 ciphers
+# that Mono reads; the update test's proxy serves it over TLS.
+openssl req -x509 -newkey rsa:2048 -nodes -days 36500 -subj /CN=www.symeza.net -keyout update.key -out update.crt 2>/dev/null
+openssl pkcs12 -export -in update.crt -inkey update.key -out update.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
+rm update.key update.crt

@@ -24,7 +24,7 @@ namespace AirfoilServer.ApplicationSupport
 
     class UpdateChecker
     {
-        private const string updateURLFormat = "http://www.symeza.net/ping/versionCheck.cgi?format=isis&bundleid={0}";
+        private const string updateURLFormat = "https://www.symeza.net/ping/versionCheck.cgi?format=isis&bundleid={0}";
         private string mUpdateURL;
         private string mBundleId;
 

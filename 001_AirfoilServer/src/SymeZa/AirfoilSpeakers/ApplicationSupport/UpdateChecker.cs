@@ -16,7 +16,7 @@ namespace SymeZa.AirfoilSpeakers.ApplicationSupport
 	/// </summary>
 	class UpdateChecker
 	{
-		private const string				updateURLFormat = "http://www.vendor.example/ping/versionCheck.cgi?format=isis&bundleid={0}&version={1:X}";
+		private const string				updateURLFormat = "https://www.vendor.example/ping/versionCheck.cgi?format=isis&bundleid={0}&version={1:X}";
 		private string						mUpdateURL;
 		private string						mBundleId;
 
