@@ -37,7 +37,14 @@ namespace AirfoilServer.IPNetworking
 		{
 			while ((this.mBuffer == null ? 0 : this.mBuffer.Length) < bytes)
 			{
-				ReadOnce();
+				try
+				{
+					ReadOnce();
+				}
+				catch (System.IO.IOException)
+				{
+					throw new AFSConnectionClosed();
+				}
 			}
 			
 			byte[] bytesRead = new byte[bytes];

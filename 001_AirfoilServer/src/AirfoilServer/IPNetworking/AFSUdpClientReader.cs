@@ -20,13 +20,18 @@ namespace AirfoilServer.IPNetworking
             try
             {
                 // The receive is started asynchronously so the close signaler can end the wait; a
-                // close surfaces as an IOException that is turned into AFSConnectionClosed.
+                // close surfaces as an IOException or, for a closed socket, an ObjectDisposedException,
+                // which are turned into AFSConnectionClosed.
                 IAsyncResult asyncResult = mUdpClient.BeginReceive(AFSSyncCloseSignaler.NothingAsyncCb, null);
                 mCloseSignaler.WaitOnAsyncResult(asyncResult);
                 Byte[] message = mUdpClient.EndReceive(asyncResult, ref remoteEP);
                 return message;
             }
             catch (System.IO.IOException ex)
+            {
+                throw new AFSConnectionClosed();
+            }
+            catch (ObjectDisposedException ex)
             {
                 throw new AFSConnectionClosed();
             }
