@@ -329,6 +329,18 @@ namespace Tests {
 				Speaker.Wait(() => (shown = bars()).Take(9).Concat(shown.Skip(12)).All(bar => bar < 0.1f), 1000);
 				Assert.All(shown.Take(9).Concat(shown.Skip(12)), bar => Assert.True(bar < 0.1f));
 
+				// More bars while the tone plays: the next ticks show them all. (An exception in a tick
+				// ends the UI thread's loop under Mono, and the process with it.)
+				speaker.Invoke(() => meters.BarSegments = 30);
+				Assert.True(Speaker.Wait(() => bars() != null && bars().Length == 30, 1000), "the bars did not follow the count");
+				// A view disposed while it shows a connection's meters stops polling them.
+				Assert.False(speaker.Invoke(delegate() {
+					FXSpecMetersView view = new FXSpecMetersView();
+					view.Meters = speaker.Controller.CurrentConnection.Meters;
+					view.Dispose();
+					return Speaker.Get<System.Windows.Forms.Timer>(view, "mTimer").Enabled;
+				}));
+
 				Assert.Equal(200, sender.Request("TEARDOWN").Status);
 				Assert.True(Speaker.Wait(() => bars() == null, 2000), "the meters did not clear");
 				Assert.False(speaker.Invoke(() => slider.Enabled));

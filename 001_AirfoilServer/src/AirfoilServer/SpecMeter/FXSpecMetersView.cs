@@ -118,7 +118,7 @@ namespace AirfoilServer.SpecMeter {
 			mNewResults = null;
 			Invalidate();
 
-			mTimer = new Timer();
+			mTimer = new Timer(components);
 			mTimer.Tick += delegate(object sender, EventArgs e) {
 				GetNewResults();
 			};
@@ -186,13 +186,14 @@ namespace AirfoilServer.SpecMeter {
 		[DefaultValue(21)]
 		[Description("bar segment count")]
 		public int BarSegments {
-			// Changing this or BarVSegments takes effect on the next tick without restarting the
-			// timer.
+			// Both spectra are indexed up to this count, so a change clears them (and restarts the
+			// timer); BarVSegments takes effect on the next tick.
 			get {
 				return mBarSegments;
 			}
 			set {
 				this.mBarSegments = value;
+				SetupChanged();
 			}
 		}
 
