@@ -234,9 +234,11 @@ namespace SymeZa.AirfoilSpeakers
 			if (!mPlaying)
 				return null;
 
-			// Reused across callbacks and only ever grown.
-			if (mBlitBuffer == null || mBlitBuffer.Length < bytes)
+			// Reused across callbacks that ask for the same count, and cleared, so what is not
+			// filled below is silence.
+			if (mBlitBuffer == null || mBlitBuffer.Length != bytes)
 				mBlitBuffer = new byte[bytes];
+			Array.Clear (mBlitBuffer, 0, bytes);
 
 			StealPacketsFromQueue ();
 
@@ -425,7 +427,7 @@ namespace SymeZa.AirfoilSpeakers
 					return;	//waiting to read more samples, wait for next packet
 				} else {
 					// Round down to 4 byte samples
-					int paddingBytes = (fillBufferRemainingBytes - (int)bytesBeforePacket) / 4 * 4;
+					int paddingBytes = (int)bytesBeforePacket / 4 * 4;
 					fillBufferIndex += paddingBytes;
 
 					mPlayingState = PlayingFlags.Playing;

@@ -285,7 +285,12 @@ namespace SymeZa.AirfoilSpeakers
 			try
             {
 				SSRMessagePayload payload = new SSRMessagePayload();
-				if (e.Message.MessageID != null && _responseCallbacks.ContainsKey(e.Message.MessageID))
+				bool isReply;
+				lock (_responseCallbacks)
+				{
+					isReply = e.Message.MessageID != null && _responseCallbacks.ContainsKey(e.Message.MessageID);
+				}
+				if (isReply)
 				{
 					lock (_responseCallbacks)
 					{
@@ -519,13 +524,13 @@ namespace SymeZa.AirfoilSpeakers
 			SSRConnectToSpeakerReplyMessage reply = 
 				(SSRConnectToSpeakerReplyMessage)msg;
 
-            bool connectionEstablished = false;
-            if (reply.Success.Value == true)
+            bool connectionEstablished = reply.Success.Value == true;
+            if (connectionEstablished)
             {
                 _isConnected = connectionEstablished;
                 GetSourceMetadata();
             }
-            else
+            else if (SSRConnectFailed != null)
 			{
 				SSRConnectFailed(this, new SSREventArgs(reply.ErrorMessage));
 			}

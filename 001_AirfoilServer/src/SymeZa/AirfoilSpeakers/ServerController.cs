@@ -103,7 +103,7 @@ namespace SymeZa.AirfoilSpeakers {
 		void ConnectionHealthChanged(object sender, EventArgs e)
 		{
 			// An unstable connection is stopped, but listeners still get the health event.
-			if (_currentConnection.Health == ConnectionHealth.Unstable)
+			if (_currentConnection != null && _currentConnection.Health == ConnectionHealth.Unstable)
 				_currentConnection.Stop ();
 			
 			OnServerHealthChanged ();
@@ -122,6 +122,9 @@ namespace SymeZa.AirfoilSpeakers {
 		void ConnectionEnded(object sender, ConnectionEventArgs e)
 		{
 			_currentConnection = null;
+			lock (_metadataLock) {
+				_metadata = null;
+			}
 			// Metadata listeners are also notified so that displays can drop the finished session.
 			OnServerConnectionEnded();
 			OnMetadataChanged();

@@ -491,7 +491,7 @@ namespace SymeZa.AirfoilSpeakers.Modal
                 {
                     // The silence length is rounded down to a 4-byte frame so the stereo samples
                     // stay aligned.
-                    int rounded = ((fillBuffer.Length - fillBufferIndex) - (int)byteDiff) / 4 * 4;
+                    int rounded = (int)byteDiff / 4 * 4;
                     fillBufferIndex += rounded;
                     AFSLogging.Write("padding increased fill buffer index by {0}", rounded);
                     mPlayingState = PlayingFlags.Playing;
@@ -630,14 +630,14 @@ namespace SymeZa.AirfoilSpeakers.Modal
             catch (NoDriverException dre)
             {
                 AFSLogging.Write(2, "Driver problem while filling buffer {0}", dre);
-                // Stop blocks on mStopEvent. Calling it on the audio thread waits until a reset or
-                // close ends the loop.
-                Stop();
+                // Playback stops; the loop goes on until a reset or close ends it (Stop, which
+                // waits for that, is not called on this thread).
+                StopPlay();
             }
             catch (Exception e)
             {
                 AFSLogging.Write(2, "Exception while filling buffer {0}", e);
-                Stop();
+                StopPlay();
             }
         }
 
