@@ -21,7 +21,7 @@ namespace AirfoilServer.ApplicationSupport.PList
 
         public override string ToString()
         {
-            return "<string>" + mString + "</string>";
+            return "<string>" + System.Security.SecurityElement.Escape(mString) + "</string>";
         }
 
         public string ElementName {

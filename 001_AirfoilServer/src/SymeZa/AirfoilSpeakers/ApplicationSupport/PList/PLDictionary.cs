@@ -32,8 +32,8 @@ namespace AirfoilServer.ApplicationSupport.PList
 			string returnString = String.Empty;
 
 			foreach( KeyValuePair<string,PLElement> kvPair in mDictionary ) {
-				// The key text is written as is.
-				returnString = returnString + "<key>" + kvPair.Key + "</key>";
+				// The key text is escaped for XML.
+				returnString = returnString + "<key>" + System.Security.SecurityElement.Escape( kvPair.Key ) + "</key>";
 				returnString += Environment.NewLine;
 				returnString += kvPair.Value.ToString();
 				returnString += Environment.NewLine;
@@ -90,7 +90,7 @@ namespace AirfoilServer.ApplicationSupport.PList
 					return false;
 				}
 			} else {
-				gotNext = false;
+				return mDictionaryEnumerator.MoveNext();
 			}
 			return true;
 		}

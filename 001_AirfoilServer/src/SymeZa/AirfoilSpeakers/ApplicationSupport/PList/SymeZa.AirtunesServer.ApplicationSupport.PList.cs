@@ -68,7 +68,7 @@ namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
         #region Overrides
         public override string ToString()
         {
-            return "<string>" + mString + "</string>";
+            return "<string>" + System.Security.SecurityElement.Escape(mString) + "</string>";
         }
         #endregion // Overrides
 
@@ -164,7 +164,7 @@ namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
         public override string ToString()
         {
             if (mNumberType == PLNumberType.PLNumberRealType)
-                return "<real>" + mNumberReal.ToString() + "</real>";
+                return "<real>" + mNumberReal.ToString(System.Globalization.CultureInfo.InvariantCulture) + "</real>";
             else
                 return "<integer>" + mNumberInteger.ToString() + "</integer>";
         }
@@ -189,7 +189,7 @@ namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
             get
             {
                 if (mNumberType == PLNumberType.PLNumberRealType)
-                    return this.mNumberReal.ToString();
+                    return this.mNumberReal.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 else
                     return this.mNumberInteger.ToString();
             }
@@ -242,7 +242,7 @@ namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
 		#region Overrides
 		public override string ToString()
 		{
-			return "<date>" + mDate.ToString("s") + "Z</date>";
+			return "<date>" + mDate.ToUniversalTime().ToString("s") + "Z</date>";
 		}
 		#endregion // Overrides
 
@@ -255,7 +255,7 @@ namespace SymeZa.AirfoilSpeakers.ApplicationSupport.PList
  
 		public string ElementString
 		{
-			get { return this.mDate.ToString("s") + "Z"; }
+			get { return this.mDate.ToUniversalTime().ToString("s") + "Z"; }
 		}
 
 		#endregion
