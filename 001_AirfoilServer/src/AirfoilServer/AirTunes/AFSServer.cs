@@ -81,6 +81,7 @@ namespace AirfoilServer.AirTunes
                 mPublishTimer.Dispose();
                 mPublishTimer = null;
             }
+            mRTSPListenSocket.Stop();
             // connection.Stop may raise DidStop on this thread; the flag keeps that handler from
             // changing the list mid-enumeration, and the list is cleared afterwards instead.
             mConnectionListLock = true;
@@ -146,7 +147,16 @@ namespace AirfoilServer.AirTunes
 
         private void DoAcceptTcpClientCallback(IAsyncResult ar)
         {
-            TcpClient client = mRTSPListenSocket.EndAcceptTcpClient(ar);
+            TcpClient client;
+            try
+            {
+                client = mRTSPListenSocket.EndAcceptTcpClient(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Stop has closed the listener.
+                return;
+            }
             CancelEventArgs e = new CancelEventArgs();
             OnAcceptingConnection(e);
             // Any AcceptingConnection handler can set Cancel to refuse the client, which is then

@@ -142,6 +142,7 @@ namespace SymeZa.AirfoilSpeakers
 						Console.ForegroundColor = colorVal;
 						string output = thingy.Substring (colorEnd + 2);
 						Console.Write(WebUtility.HtmlDecode (output));
+						Console.ResetColor ();
 					} else {
 						Console.Write (thingy);
 					}

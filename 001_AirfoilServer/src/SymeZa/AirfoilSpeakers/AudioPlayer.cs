@@ -328,10 +328,9 @@ namespace SymeZa.AirfoilSpeakers
 					bHasPackets = mPacketQueue.Count != 0;
 				}
 
-				if ((p.Flags & PacketFlags.Flush) != 0) {
-					bFoundFlushPacket = true;
-					// Once a flush is seen, the list is emptied and every later packet in this
-					// same batch is discarded as well.
+				// A flush empties the list of the packets before it; later packets are kept.
+				bFoundFlushPacket = (p.Flags & PacketFlags.Flush) != 0;
+				if (bFoundFlushPacket) {
 					mPacketList.Clear ();
 				}
 

@@ -366,12 +366,11 @@ namespace SymeZa.AirfoilSpeakers.Modal
                     s = mPacketQueue.Count != 0;
                 }
 
-                // After a flush, this packet and every later one in this batch are dropped,
-                // because gotFlush stays true.
-                if ((p.Flags & PacketFlags.Flush) != 0) // flush our extra, too
+                // A flush drops the packets before it; the packets after it are kept.
+                gotFlush = (p.Flags & PacketFlags.Flush) != 0;
+                if (gotFlush) // flush our extra, too
                 {
                     AFSLogging.Write("flushing buffered audio");
-                    gotFlush = true;
                     mPacketList.Clear();
                 }
 

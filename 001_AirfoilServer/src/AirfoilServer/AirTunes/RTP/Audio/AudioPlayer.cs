@@ -163,10 +163,10 @@ namespace AirfoilServer.AirTunes.RTP.Audio {
 			get {
 				int volumeDB = dsoundBuffer.Volume;
 				// Inverse of the setter: -2000 (hundredths of a dB) gives 10^-1 = 0.1, and the
-				// floor -10000 gives 1e-5.
+				// floor -10000, where the setter puts 0, gives 0.
 				double ret = (double)volumeDB / 2000.0;
 				ret = Math.Pow(10, ret);
-				if (ret < 0.000001) {
+				if (volumeDB <= -10000) {
 					ret = 0;
 				}
 				return (float)ret;
@@ -281,11 +281,11 @@ namespace AirfoilServer.AirTunes.RTP.Audio {
 					hasPackets = mPacketQueue.Count > 0;
 				}
 
-				// A flush clears the sorted list, and every packet dequeued after it in this same
-				// pass is dropped as well.
-				if (packetFromQueue.Flags == PacketFlags.Flush) {
+				// A flush clears the sorted list of the packets before it; the packets after it are
+				// kept.
+				flushed = packetFromQueue.Flags == PacketFlags.Flush;
+				if (flushed) {
 					AFSLogging.Write("flushing buffered audio");
-					flushed = true;
 					mPacketList.Clear();
 				}
 
