@@ -92,7 +92,7 @@ namespace AirfoilServer.AirTunes {
 			// stopped.
 			if (newHealth != mHealth) {
 				mHealth = newHealth;
-				OnHealthCHanged();
+				OnHealthChanged();
 			}
 		}
 
@@ -114,7 +114,7 @@ namespace AirfoilServer.AirTunes {
 			mTimer.Stop();
 		}
 
-		protected virtual void OnHealthCHanged() {
+		protected virtual void OnHealthChanged() {
 			if (HealthChanged != null) {
 				HealthChanged(this);
 			}

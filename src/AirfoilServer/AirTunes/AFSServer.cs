@@ -329,7 +329,7 @@ namespace AirfoilServer.AirTunes
                     mPublishTimer.Stop();
                     // The name is MAC@HostName, for example "001A2B3C4D5E@Kitchen".
                     string domain = string.Format("{0}@{1}", PrimaryMacAddress, Properties.Settings.Default.HostName);
-                    int RSTPPort = ((IPEndPoint)mRTSPListenSocket.LocalEndpoint).Port;
+                    int RTSPPort = ((IPEndPoint)mRTSPListenSocket.LocalEndpoint).Port;
 
                     if (mPublishService != null)
                     {
@@ -338,7 +338,7 @@ namespace AirfoilServer.AirTunes
                         throw new ApplicationException("Trying to re-create publish service - but it already exists.");
                     }
 
-                    mPublishService = new NetService("", kRaopServiceString, domain, RSTPPort);
+                    mPublishService = new NetService("", kRaopServiceString, domain, RTSPPort);
 
                     mPublishService.TXTRecordData = GetTXTRecordData(Properties.Settings.Default.PasswordEnabled);
 

@@ -15,7 +15,7 @@ namespace AirfoilServer.IPNetworking
             mCloseSignaler = closeSignaler;
         }
 
-        public byte[] RecieveMessage(ref IPEndPoint remoteEP)
+        public byte[] ReceiveMessage(ref IPEndPoint remoteEP)
         {
             try
             {

@@ -58,7 +58,7 @@ namespace SymeZa.AirfoilSpeakers
 			}
 		}
 		
-		#region Helpfers
+		#region Helpers
 		#region IAFSConsoleOutput implementation
 
 		public void OutputStatusMessage (string msg) {

@@ -377,10 +377,10 @@ namespace SymeZa.AirfoilSpeakers
 			Packet packet = mPacketList.Values[0];
 
 			// Clamped so the lower bound never goes below zero.
-			double earlieastPlayableTime = playbackTime < kTimeSyncRadius ? 0 : playbackTime - kTimeSyncRadius;
+			double earliestPlayableTime = playbackTime < kTimeSyncRadius ? 0 : playbackTime - kTimeSyncRadius;
 			double padThenAfterTime = playbackTime + kTimeSyncRadius;
 
-			if (packet.Time < earlieastPlayableTime) {
+			if (packet.Time < earliestPlayableTime) {
 				// Clear future packets
 				RemovePacketsUntilTime (playbackTime);
 

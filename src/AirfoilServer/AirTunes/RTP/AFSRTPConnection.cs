@@ -52,7 +52,7 @@ namespace AirfoilServer.AirTunes.RTP {
 				byte[] data;
 				try {
 					IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
-					data = reader.RecieveMessage(ref remote);
+					data = reader.ReceiveMessage(ref remote);
 				} catch (SocketException ex) {
 					// A send to a closed port of the sender comes back as an error on the next
 					// receive; the socket itself is still good.

@@ -128,10 +128,10 @@ namespace AirfoilServer.AirTunes.RTP {
 			if (ranges.Length == 0)
 				return;
 
-			const byte kRPTResendPayloadFormat = 85;
+			const byte kRTPResendPayloadType = 85;
 			
 			RTPHeader header = new RTPHeader();
-			header.PayloadType = kRPTResendPayloadFormat;
+			header.PayloadType = kRTPResendPayloadType;
 			header.Marker = true;
 			// Each resend request carries the same fixed header; the ranges are told apart only by
 			// their payload.

@@ -32,7 +32,7 @@ namespace AirfoilServer.AirTunes.RTP
         /// <summary>
         /// Received time
         /// </summary>
-        RTPTimeField mReceievedTime;
+        RTPTimeField mReceivedTime;
 
         /// <summary>
         /// Sent time
@@ -76,10 +76,10 @@ namespace AirfoilServer.AirTunes.RTP
             this.mReferenceTime.Fraction = BitConverter.ToUInt32(packetData, 12);
 
             Endian.LEArray(packetData, 16, 4);
-            this.mReceievedTime.Integer = BitConverter.ToUInt32(packetData, 16);
+            this.mReceivedTime.Integer = BitConverter.ToUInt32(packetData, 16);
 
             Endian.LEArray(packetData, 20, 4);
-            this.mReceievedTime.Fraction = BitConverter.ToUInt32(packetData, 20);
+            this.mReceivedTime.Fraction = BitConverter.ToUInt32(packetData, 20);
 
             Endian.LEArray(packetData, 24, 4);
             this.mSendTime.Integer = BitConverter.ToUInt32(packetData, 24);
@@ -99,10 +99,10 @@ namespace AirfoilServer.AirTunes.RTP
                 byte[] retData = new byte[kRTPTimingPacketSize];
 
 
-                byte[] mRTPHeaderData = mRTPHeader.PacketData;
+                byte[] headerData = mRTPHeader.PacketData;
                 // Only the first 4 bytes of the header are copied, so the header's PacketData must
                 // be at least 4 bytes long.
-                Array.Copy(mRTPHeaderData, 0, retData, 0, 4);
+                Array.Copy(headerData, 0, retData, 0, 4);
 
 
                 Byte[] timeStampData = BitConverter.GetBytes(this.mTimestamp);
@@ -123,12 +123,12 @@ namespace AirfoilServer.AirTunes.RTP
                 Array.Copy(referenceDataFraction, 0, retData, 12, 4);
 
 
-                Byte[] receivedDataInt = BitConverter.GetBytes(this.mReceievedTime.Integer);
+                Byte[] receivedDataInt = BitConverter.GetBytes(this.mReceivedTime.Integer);
                 Endian.LEArray(receivedDataInt);
 
                 Array.Copy(receivedDataInt, 0, retData, 16, 4);
 
-                Byte[] receivedDataFraction = BitConverter.GetBytes(this.mReceievedTime.Fraction);
+                Byte[] receivedDataFraction = BitConverter.GetBytes(this.mReceivedTime.Fraction);
                 Endian.LEArray(receivedDataFraction);
 
                 Array.Copy(receivedDataFraction, 0, retData, 20, 4);
@@ -186,7 +186,7 @@ namespace AirfoilServer.AirTunes.RTP
         {
             get
             {
-                return mReceievedTime;
+                return mReceivedTime;
             }
         }
 
