@@ -114,8 +114,7 @@ namespace AirfoilServer.ApplicationSupport
                 PLReader reader = new PLReader();
                 PLElement root = reader.Read(sr);
                 PLDictionary bundle = GetBundleElement(root);
-                UpdateResult ret = UpdateResultFromBundleDict(bundle);
-                return ret;
+                return UpdateResultFromBundleDict(bundle);
             }
             catch (Exception)
             {
@@ -137,8 +136,7 @@ namespace AirfoilServer.ApplicationSupport
             {
                 PLDictionary unwrapped = (PLDictionary)root;
                 PLArray arr = (PLArray)unwrapped[mBundleId];
-                PLDictionary d = (PLDictionary)arr[0];
-                return d;
+                return (PLDictionary)arr[0];
             }
             catch (Exception)
             {

@@ -24,8 +24,7 @@ namespace AirfoilServer.IPNetworking
                 // which are turned into AFSConnectionClosed.
                 IAsyncResult asyncResult = mUdpClient.BeginReceive(AFSSyncCloseSignaler.NothingAsyncCb, null);
                 mCloseSignaler.WaitOnAsyncResult(asyncResult);
-                Byte[] message = mUdpClient.EndReceive(asyncResult, ref remoteEP);
-                return message;
+                return mUdpClient.EndReceive(asyncResult, ref remoteEP);
             }
             catch (System.IO.IOException ex)
             {

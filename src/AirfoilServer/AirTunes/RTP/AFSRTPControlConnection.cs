@@ -20,7 +20,7 @@ namespace AirfoilServer.AirTunes.RTP {
 				mRolloverCount++;
 			}
 			// "fixup" the timestamp by adding the rollover count
-			ulong fixedtimestamp = ((ulong)mRolloverCount << 32) | (ulong)timestamp;
+			ulong fixedtimestamp = ((ulong)mRolloverCount << 32) | timestamp;
 			if (timestamp > mBiggestTimestamp || mGotFirstPacket == false) {
 				// this check determines if the timestamp is in the past or the future
 				// above, I mentioned timestamp < biggest, but less could mean "negative"
@@ -73,35 +73,22 @@ namespace AirfoilServer.AirTunes.RTP {
 				return;
 			}
 
-			ulong fulltimestamp;
-			{
-				fulltimestamp = mTimestampFixer.FullTimestampForTimestamp(sh.Timestamp);
-			}
-			
-			{
-				TimeSpan now;
-				uint narr;
-				uint nt;
-				{
-					now = sh.NowPlaying.Time;
-					nt = sh.Timestamp;
-					narr = sh.NextTimestamp;
-				}
-				AFSLogging.Write("Received sync header, Timestamp: {0}, NowPlaying: {1}, NextTimestamp {2}", nt, now.TotalSeconds, narr);
+			ulong fulltimestamp = mTimestampFixer.FullTimestampForTimestamp(sh.Timestamp);
+			TimeSpan now = sh.NowPlaying.Time;
+			AFSLogging.Write("Received sync header, Timestamp: {0}, NowPlaying: {1}, NextTimestamp {2}", sh.Timestamp, now.TotalSeconds, sh.NextTimestamp);
 
-				// Sync packets that are old or repeated are ignored, so the clock offset and
-				// packet latency only ever move forward.
-				if (fulltimestamp > mLastTimestampReceived) {
-					uint frames = sh.NextTimestamp - sh.Timestamp;
+			// Sync packets that are old or repeated are ignored, so the clock offset and
+			// packet latency only ever move forward.
+			if (fulltimestamp > mLastTimestampReceived) {
+				uint frames = sh.NextTimestamp - sh.Timestamp;
 
-					// Example: a gap of 88200 frames between the two timestamps with 352 frames
-					// per packet gives 250 packets.
-					uint packetjump = frames / mSamplesPerPacket;
-					mResendManager.PacketLatency = (ushort)packetjump;
-					
-					OnPlayTimestampTime(fulltimestamp, now);
-					mLastTimestampReceived = fulltimestamp;
-				}
+				// Example: a gap of 88200 frames between the two timestamps with 352 frames
+				// per packet gives 250 packets.
+				uint packetjump = frames / mSamplesPerPacket;
+				mResendManager.PacketLatency = (ushort)packetjump;
+				
+				OnPlayTimestampTime(fulltimestamp, now);
+				mLastTimestampReceived = fulltimestamp;
 			}
 		}
 

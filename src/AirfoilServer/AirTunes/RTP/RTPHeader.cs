@@ -120,7 +120,7 @@ namespace AirfoilServer.AirTunes.RTP {
 				rtn[0] |= Source;
 				rtn[1] = 0;
 				if (Marker) {
-					rtn[1] |= (byte)0x80;
+					rtn[1] |= 0x80;
 				}
 				rtn[1] |= (byte)(PayloadType & 0x7F);
 

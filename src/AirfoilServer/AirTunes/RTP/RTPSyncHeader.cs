@@ -14,21 +14,19 @@ namespace AirfoilServer.AirTunes.RTP {
 		private RTPSyncHeader(RTPHeader header, byte[] packetData) {
 			mRTPHeader = header;
 
-			{
-				// Swaps each field in place inside packetData before BitConverter reads it, so the
-				// caller's array is changed.
-				Endian.LEArray(packetData, 0x04, 4);
-				mTimestamp = BitConverter.ToUInt32(packetData, 0x04);
-				
-				Endian.LEArray(packetData, 0x08, 4);
-				mNowPlaying.Integer = BitConverter.ToUInt32(packetData, 0x08);
+			// Swaps each field in place inside packetData before BitConverter reads it, so the
+			// caller's array is changed.
+			Endian.LEArray(packetData, 0x04, 4);
+			mTimestamp = BitConverter.ToUInt32(packetData, 0x04);
+			
+			Endian.LEArray(packetData, 0x08, 4);
+			mNowPlaying.Integer = BitConverter.ToUInt32(packetData, 0x08);
 
-				Endian.LEArray(packetData, 0x0c, 4);
-				mNowPlaying.Fraction = BitConverter.ToUInt32(packetData, 0x0C);
+			Endian.LEArray(packetData, 0x0c, 4);
+			mNowPlaying.Fraction = BitConverter.ToUInt32(packetData, 0x0C);
 
-				Endian.LEArray(packetData, 0x10, 4);
-				mNextTimestamp = BitConverter.ToUInt32(packetData, 0x10);
-			}
+			Endian.LEArray(packetData, 0x10, 4);
+			mNextTimestamp = BitConverter.ToUInt32(packetData, 0x10);
 		}
 		
 		public static RTPSyncHeader PacketFromData(RTPHeader header, byte[] packetData) {

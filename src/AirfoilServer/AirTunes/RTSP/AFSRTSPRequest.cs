@@ -23,24 +23,22 @@ namespace AirfoilServer.AirTunes.RTSP {
 			if (parts.Length < 2) {
 				throw new ApplicationException("invalid RTSP request");
 			}
-			string meth = parts[0];
-			string url = parts[1];
 			Dictionary<string, string> hdrs = new Dictionary<string, string>();
 			// Lines without ": " (such as a blank separator) are skipped; a repeated header name
 			// throws ArgumentException from Add.
 			for (int i = 1; i < lines.Count; i++) {
-				firstline = lines[i];
+				string line = lines[i];
 
-				int pos = firstline.IndexOf(": ");
+				int pos = line.IndexOf(": ");
 				if (pos >= 0) {
-					string hdr = firstline.Substring(0, pos);
-					string val = firstline.Substring(pos + 2);
+					string hdr = line.Substring(0, pos);
+					string val = line.Substring(pos + 2);
 					hdrs.Add(hdr, val);
 				}
 			}
 
-			this.mMethod = meth;
-			this.mURI = url;
+			this.mMethod = parts[0];
+			this.mURI = parts[1];
 			this.mHeaders = hdrs;
 		}
 

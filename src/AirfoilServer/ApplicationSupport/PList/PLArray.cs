@@ -21,7 +21,7 @@ namespace AirfoilServer.ApplicationSupport.PList
 			mList.Add( element );
 		}
 		public PLElement this[int key] {
-			get { return ( PLElement ) mList[ key ]; }
+			get { return mList[ key ]; }
 		}
 		public override string ToString()
 		{
@@ -76,8 +76,7 @@ namespace AirfoilServer.ApplicationSupport.PList
 		}
 		public bool MoveNext()
 		{
-			bool didMove = mListEnumerator.MoveNext();
-			return didMove;
+			return mListEnumerator.MoveNext();
 		}
 		public PLElement Current
 		{

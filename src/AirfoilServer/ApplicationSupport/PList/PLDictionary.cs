@@ -25,7 +25,7 @@ namespace AirfoilServer.ApplicationSupport.PList
 		}
 		public PLElement this[string key] {
 			// Throws KeyNotFoundException when the key is absent.
-			get { return ( PLElement ) mDictionary[ key ]; }
+			get { return mDictionary[ key ]; }
 		}
 		public override string ToString()
 		{
@@ -96,10 +96,7 @@ namespace AirfoilServer.ApplicationSupport.PList
 		}
 		public KeyValuePair<string,PLElement> Current
 		{
-			get {
-				KeyValuePair<string,PLElement> kvPair = mDictionaryEnumerator.Current;
-				return kvPair;
-			}
+			get { return mDictionaryEnumerator.Current; }
 		}
 		#endregion
 		#region IEnumerator Members

@@ -25,7 +25,7 @@ namespace AirfoilServer.AirTunes.RTP.Audio {
 			byte[] audioData = packet.DecodedAudioData;
 			ulong fulltimestamp = mTimestampFixer.FullTimestampForTimestamp(packet.Timestamp);
 			// The 64-bit RTP timestamp counts frames at 44100 Hz, so dividing it gives seconds.
-			double playbackTime = (double)fulltimestamp / 44100.0;
+			double playbackTime = fulltimestamp / 44100.0;
 			mAudioPlayer.Play(audioData, playbackTime);
 			// Only a newer sequence number moves mLastSeqNum forward; resent or reordered packets
 			// are still played.

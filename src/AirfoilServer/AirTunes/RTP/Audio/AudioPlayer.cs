@@ -123,8 +123,7 @@ namespace AirfoilServer.AirTunes.RTP.Audio {
 		}
 
 		public void Run() {
-			ThreadStart baseMethod = new ThreadStart(AudioRunThread);
-			Thread thread = new Thread(baseMethod);
+			Thread thread = new Thread(AudioRunThread);
 			thread.Start();
 		}
 
@@ -164,7 +163,7 @@ namespace AirfoilServer.AirTunes.RTP.Audio {
 				int volumeDB = dsoundBuffer.Volume;
 				// Inverse of the setter: -2000 (hundredths of a dB) gives 10^-1 = 0.1, and the
 				// floor -10000, where the setter puts 0, gives 0.
-				double ret = (double)volumeDB / 2000.0;
+				double ret = volumeDB / 2000.0;
 				ret = Math.Pow(10, ret);
 				if (volumeDB <= -10000) {
 					ret = 0;
