@@ -20,7 +20,7 @@ namespace AirfoilServer.AirTunes.RTP {
 				byte[] retVal = new byte[8];
 
 				byte[] headerLoc = mHeader.PacketData;
-				Array.Copy(headerLoc, 0, retVal, 0, 4);
+				Array.Copy(headerLoc, 0, retVal, 0, RTPHeader.kRTPHeaderSize);
 
 				byte[] msnloc = BitConverter.GetBytes(mMissedSeqNum);
 				Endian.LEArray(msnloc);

@@ -102,7 +102,7 @@ namespace AirfoilServer.AirTunes.RTP
                 byte[] headerData = mRTPHeader.PacketData;
                 // Only the first 4 bytes of the header are copied, so the header's PacketData must
                 // be at least 4 bytes long.
-                Array.Copy(headerData, 0, retData, 0, 4);
+                Array.Copy(headerData, 0, retData, 0, RTPHeader.kRTPHeaderSize);
 
 
                 Byte[] timeStampData = BitConverter.GetBytes(this.mTimestamp);
