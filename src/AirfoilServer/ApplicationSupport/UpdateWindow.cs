@@ -23,13 +23,13 @@ namespace AirfoilServer.ApplicationSupport {
             infoLabel.Text = String.Format( "The latest version of {0} is {1}. Download directly or click \"More Info\" to go to the {0} website.{3}{3}{2}.", Assembly.GetExecutingAssembly().GetName().Name, result.Version,result.UpdateMessage, Environment.NewLine);
             // Download and More Info change this to OK, so Later leaves it as Cancel.
             DialogResult = DialogResult.Cancel;
-            // A is the height outside both panels and must be taken before panel1 is resized. With
-            // panels of 35 and 39 and a Height of 113, A is 39, and a label needing 120 gives 120
-            // + 39 + 39 = 198.
-            int A = (this.Height - (panel1.Height + panel2.Height));
-            int B = panel2.Height;
+            // The height outside both panels must be taken before panel1 is resized. With panels
+            // of 35 and 39 and a Height of 113, it is 39, and a label needing 120 gives 120 + 39 +
+            // 39 = 198.
+            int outsideHeight = (this.Height - (panel1.Height + panel2.Height));
+            int buttonPanelHeight = panel2.Height;
             panel1.Height = infoLabel.PreferredHeight;
-            this.Height = panel1.Height + B + A;
+            this.Height = panel1.Height + buttonPanelHeight + outsideHeight;
         }
 
         private void downloadButton_Click(object sender, EventArgs e) {
